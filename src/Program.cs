@@ -148,8 +148,7 @@ internal static class Program
             var raw = entry.FullName.Replace('\\', '/');
             var isDirectory = raw.EndsWith("/", StringComparison.Ordinal);
             var segments = raw.TrimEnd('/').Split('/');
-            if (segments.Length < 2
-                || !segments[0].Equals("payload", StringComparison.OrdinalIgnoreCase))
+            if (!segments[0].Equals("payload", StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("The package must contain only the canonical payload directory.");
             }
