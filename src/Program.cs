@@ -66,7 +66,8 @@ internal static class Program
                 }
                 catch (Exception restoreError)
                 {
-                    Console.Error.WriteLine("Fatal update recovery failure. Restored files were left in place. Update: " + updateError.Message + "; fallback: " + restoreError.Message);
+                    Console.Error.WriteLine("Fatal update recovery failure. Restored files were left in place. Update: " + updateError.Message + "; fallback: " + restoreError.Message + "; previous files kept in: " + backupRoot);
+                    payloadRoot = string.Empty;
                     return 1;
                 }
             }
@@ -83,8 +84,8 @@ internal static class Program
                 try { mutex.ReleaseMutex(); } catch (ApplicationException) { }
             }
             mutex?.Dispose();
-            // Always clean the exact extraction and package residues on
-            // every exit path, including the pre-backup rejections.
+            // Clean the exact extraction and package residues on every exit
+            // path, including the pre-backup rejections; a failed recovery keeps its backup.
             if (!string.IsNullOrEmpty(payloadRoot)) CleanupPath(payloadRoot);
             if (!string.IsNullOrEmpty(package)) CleanupPath(package);
         }

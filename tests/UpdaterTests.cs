@@ -71,6 +71,11 @@ public class UpdaterJobTests : IDisposable
         Assert.Equal(1, code);
         Assert.StartsWith("Update failed and the previous version was restored: ", output);
         Assert.Equal(("old", "(none)", Host), (Installed("version.txt"), Installed("docs/changes.txt"), Installed("ColdGuard.exe")));
+        File.WriteAllText(Path.Combine(Install, "ColdGuard.exe"), "#!/bin/sh\nexit 2\n");
+        (code, output) = Update(("payload/ColdGuard.exe", "#!/bin/sh\nexit 1\n"));
+        var backup = output.Split("; previous files kept in: ") is [_, var kept] ? kept : "";
+        Assert.Equal((1, "old"), (code, File.ReadAllText(Path.Combine(backup, "version.txt"))));
+        Directory.Delete(Path.GetDirectoryName(backup)!, recursive: true);
     }
 
     [Fact]
