@@ -43,7 +43,7 @@ internal static class Program
             }
             if (!mutexAcquired) return Fail("Backup active; update not started.");
             WaitForHostExit(pid);
-            PreBackupVerify(changes);
+            VerifyBackups(changes);
             try
             {
                 ApplyChanges(changes);
@@ -215,7 +215,7 @@ internal static class Program
         return plan;
     }
 
-    internal static void PreBackupVerify(IEnumerable<FileChange> changes)
+    internal static void VerifyBackups(IEnumerable<FileChange> changes)
     {
         foreach (var change in changes)
             if (change.BackupPath is not null && !File.Exists(change.BackupPath))
