@@ -11,7 +11,7 @@ internal static class Program
     {
         if (!TryParseOptions(args, out var options)) return 2;
         var package = string.Empty;
-        var payloadRoot = string.Empty;
+        var tempRoot = string.Empty;
         Mutex? mutex = null;
         bool mutexAcquired = false;
         void WaitForHostExit(int pid)
@@ -27,9 +27,9 @@ internal static class Program
         try
         {
             if (!TryValidateOptions(options, out var pid, out package, out var target, out var executable, out var error)) return Fail(error);
-            payloadRoot = Path.Combine(Path.GetTempPath(), $"ColdGuard-install-{Guid.NewGuid():N}");
-            var payload = Path.Combine(payloadRoot, "payload");
-            var backupRoot = Path.Combine(payloadRoot, "backup");
+            tempRoot = Path.Combine(Path.GetTempPath(), $"ColdGuard-install-{Guid.NewGuid():N}");
+            var payload = Path.Combine(tempRoot, "payload");
+            var backupRoot = Path.Combine(tempRoot, "backup");
             Directory.CreateDirectory(payload);
             Directory.CreateDirectory(backupRoot);
             ExtractPayload(package, payload);
@@ -48,7 +48,7 @@ internal static class Program
             {
                 ApplyChanges(changes);
                 using var _ = StartAndVerify(executable, target);
-                CleanupPath(payloadRoot);
+                CleanupPath(tempRoot);
                 CleanupPath(package);
                 return 0;
             }
@@ -60,14 +60,14 @@ internal static class Program
                     RestoreChanges(changes);
                     using var __ = StartAndVerify(executable, target);
                     Console.Error.WriteLine("Update failed and the previous version was restored: " + updateError.Message);
-                    CleanupPath(payloadRoot);
+                    CleanupPath(tempRoot);
                     CleanupPath(package);
                     return 1;
                 }
                 catch (Exception restoreError)
                 {
                     Console.Error.WriteLine("Fatal update recovery failure. Restored files were left in place. Update: " + updateError.Message + "; fallback: " + restoreError.Message + "; previous files kept in: " + backupRoot);
-                    payloadRoot = string.Empty;
+                    tempRoot = string.Empty;
                     return 1;
                 }
             }
@@ -86,7 +86,7 @@ internal static class Program
             mutex?.Dispose();
             // Clean the exact extraction and package residues on every exit
             // path, including the pre-backup rejections; a failed recovery keeps its backup.
-            if (!string.IsNullOrEmpty(payloadRoot)) CleanupPath(payloadRoot);
+            if (!string.IsNullOrEmpty(tempRoot)) CleanupPath(tempRoot);
             if (!string.IsNullOrEmpty(package)) CleanupPath(package);
         }
     }
